@@ -90,7 +90,7 @@ namespace MapPhotoExplorer
                     OnPropertyChanged(nameof(CurrentIconSize));
                     
                     // 詳細表示モードの場合のみDetailViewを再生成
-                    if (_viewMode == ViewMode.Detail)
+                    if (_viewMode == ViewMode.Details)
                     {
                         RecreateDetailView();
                     }

@@ -476,11 +476,3 @@ public class MapHostObject
         });
     }
 }
-
-public class NetworkDriveInfo
-{
-    public string DriveLetter { get; set; } = string.Empty;
-    public string NetworkPath { get; set; } = string.Empty;
-    public string DisplayName { get; set; } = string.Empty;
-    public bool IsConnected { get; set; } = false;
-}

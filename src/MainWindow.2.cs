@@ -38,26 +38,7 @@ namespace MapPhotoExplorer
                 return;
             }
 
-            // GPS データキャッシュをクリアして再構築（重複を防ぐため）
-            _gpsDataCache.Clear();
-            foreach (var gpsData in gpsDataList)
-            {
-                if (!string.IsNullOrEmpty(gpsData.FileName))
-                {
-                    // Keyed by file name only, so two photos with the same name in different
-                    // folders keep just the later entry; marker callbacks look files up by this
-                    // name.
-                    _gpsDataCache[gpsData.FileName] = gpsData;
-                }
-            }
-
-            // 中心座標を計算
-            double minLat = gpsDataList.Min(g => g.Latitude);
-            double maxLat = gpsDataList.Max(g => g.Latitude);
-            double minLon = gpsDataList.Min(g => g.Longitude);
-            double maxLon = gpsDataList.Max(g => g.Longitude);
-            double centerLat = (minLat + maxLat) / 2;
-            double centerLon = (minLon + maxLon) / 2;
+            RebuildGpsDataCache(gpsDataList);
 
             // 地図IDを取得
             string mapTypeId = _currentMapType switch
@@ -69,51 +50,13 @@ namespace MapPhotoExplorer
                 _ => "google.maps.MapTypeId.ROADMAP"
             };
 
-            // マーカー情報をJavaScript用に変換
-            int markerIndex = 0;
-            // Each row is a JavaScript array literal whose slot order must match the
-            // markerData[0..14] reads in the page script; adding or moving a field means changing
-            // both sides.
-            string markersJs = string.Join(",\n", gpsDataList.Select(g =>
-            {
-                // The counter is advanced inside the projection, so numbering follows list order
-                // and starts at 1 on the map (index 0 shows as "1").
-                int currentIndex = markerIndex++;
-                // Invariant culture keeps the decimal point a dot; a comma-decimal culture would
-                // otherwise split one number into two array elements.
-                string directionStr = g.Direction != null ? g.Direction.Value.ToString(CultureInfo.InvariantCulture) : "null";
-                string filePathEscaped = EscapeJavaScriptString(g.FilePath);
-                string fileName = EscapeJavaScriptString(g.FileName);
-                // Only single quotes are escaped here, unlike the other fields, because the value
-                // is placed inside a single-quoted JavaScript string.
-                string thumbnailBase64 = g.ThumbnailUrl.Replace("'", "\\'");
-                string dateTimeEscaped = EscapeJavaScriptString(g.DateTime);
-                string altitudeEscaped = EscapeJavaScriptString(g.Altitude);
-                string fileSizeEscaped = EscapeJavaScriptString(g.FileSize);
-                string titleEscaped = EscapeJavaScriptString(g.Title);
-                string originalDateTimeEscaped = EscapeJavaScriptString(g.OriginalDateTime);
-                string digitizedDateTimeEscaped = EscapeJavaScriptString(g.DigitizedDateTime);
-                string directionRefEscaped = EscapeJavaScriptString(g.DirectionRef);
-                string mapDatumEscaped = EscapeJavaScriptString(g.MapDatum);
-                // Coordinates are written as bare numbers in invariant culture so they stay valid
-                // JavaScript literals under any system locale.
-                return $"    [{g.Latitude.ToString(CultureInfo.InvariantCulture)}, {g.Longitude.ToString(CultureInfo.InvariantCulture)}, " +
-                       $"'{fileName}', {currentIndex + 1}, {directionStr}, " +
-                       $"'{filePathEscaped}', '{thumbnailBase64}', '{dateTimeEscaped}', " +
-                       $"'{altitudeEscaped}', '{fileSizeEscaped}', '{titleEscaped}', " +
-                       $"'{originalDateTimeEscaped}', '{digitizedDateTimeEscaped}', " +
-                       $"'{directionRefEscaped}', '{mapDatumEscaped}']";
-            }));
+            string markersJs = BuildMarkerDataJs(gpsDataList);
 
             // The saved zoom is clamped to the map type's maximum, since a zoom beyond it would
             // ask for tiles the type does not provide.
             int mapMaxZoom = GetMaxZoomLevel(_currentMapType);
             int effectiveZoom = Math.Min(_mapZoomLevel, mapMaxZoom);
-            // The saved center is used only when the caller asks to keep it and both saved
-            // coordinates exist; otherwise the bounding-box midpoint is used.
-            bool useSavedCenter = preserveMapCenter && _mapLatitude != null && _mapLongitude != null;
-            string centerLatStr = useSavedCenter ? _mapLatitude : centerLat.ToString(CultureInfo.InvariantCulture);
-            string centerLonStr = useSavedCenter ? _mapLongitude : centerLon.ToString(CultureInfo.InvariantCulture);
+            var (centerLatStr, centerLonStr) = GetMapCenter(gpsDataList, preserveMapCenter);
 
             string languageCode = LocalizationHelper.JpEn("ja", "en");
             string htmlLanguage = LocalizationHelper.JpEn("ja", "en");
@@ -342,6 +285,88 @@ namespace MapPhotoExplorer
             _mapWebView.CoreWebView2.NavigateToString(mapHtml);
             // The method does no real awaiting; it stays async so callers can await it uniformly.
             await Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// GPS データキャッシュをクリアして再構築（重複を防ぐため）。地図ページのマーカー操作は
+        /// ファイル名でこのキャッシュを引く。
+        /// </summary>
+        private void RebuildGpsDataCache(List<GpsData> gpsDataList)
+        {
+            _gpsDataCache.Clear();
+            foreach (var gpsData in gpsDataList)
+            {
+                if (!string.IsNullOrEmpty(gpsData.FileName))
+                {
+                    // Keyed by file name only, so two photos with the same name in different
+                    // folders keep just the later entry; marker callbacks look files up by this
+                    // name.
+                    _gpsDataCache[gpsData.FileName] = gpsData;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The map's centre as JavaScript number literals. The saved center is used only when the
+        /// caller asks to keep it and both saved coordinates exist; otherwise the bounding-box
+        /// midpoint is used.
+        /// </summary>
+        private (string Latitude, string Longitude) GetMapCenter(List<GpsData> gpsDataList, bool preserveMapCenter)
+        {
+            // 中心座標を計算
+            double minLat = gpsDataList.Min(g => g.Latitude);
+            double maxLat = gpsDataList.Max(g => g.Latitude);
+            double minLon = gpsDataList.Min(g => g.Longitude);
+            double maxLon = gpsDataList.Max(g => g.Longitude);
+            double centerLat = (minLat + maxLat) / 2;
+            double centerLon = (minLon + maxLon) / 2;
+
+            bool useSavedCenter = preserveMapCenter && _mapLatitude != null && _mapLongitude != null;
+            string centerLatStr = useSavedCenter ? _mapLatitude : centerLat.ToString(CultureInfo.InvariantCulture);
+            string centerLonStr = useSavedCenter ? _mapLongitude : centerLon.ToString(CultureInfo.InvariantCulture);
+            return (centerLatStr, centerLonStr);
+        }
+
+        /// <summary>
+        /// The marker rows of the map page script, shared by the Google and Leaflet pages.
+        /// </summary>
+        private string BuildMarkerDataJs(List<GpsData> gpsDataList)
+        {
+            // マーカー情報をJavaScript用に変換
+            int markerIndex = 0;
+            // Each row is a JavaScript array literal whose slot order must match the
+            // markerData[0..14] reads in the page script; adding or moving a field means changing
+            // both sides.
+            return string.Join(",\n", gpsDataList.Select(g =>
+            {
+                // The counter is advanced inside the projection, so numbering follows list order
+                // and starts at 1 on the map (index 0 shows as "1").
+                int currentIndex = markerIndex++;
+                // Invariant culture keeps the decimal point a dot; a comma-decimal culture would
+                // otherwise split one number into two array elements.
+                string directionStr = g.Direction != null ? g.Direction.Value.ToString(CultureInfo.InvariantCulture) : "null";
+                string filePathEscaped = EscapeJavaScriptString(g.FilePath);
+                string fileName = EscapeJavaScriptString(g.FileName);
+                // Only single quotes are escaped here, unlike the other fields, because the value
+                // is placed inside a single-quoted JavaScript string.
+                string thumbnailBase64 = g.ThumbnailUrl.Replace("'", "\\'");
+                string dateTimeEscaped = EscapeJavaScriptString(g.DateTime);
+                string altitudeEscaped = EscapeJavaScriptString(g.Altitude);
+                string fileSizeEscaped = EscapeJavaScriptString(g.FileSize);
+                string titleEscaped = EscapeJavaScriptString(g.Title);
+                string originalDateTimeEscaped = EscapeJavaScriptString(g.OriginalDateTime);
+                string digitizedDateTimeEscaped = EscapeJavaScriptString(g.DigitizedDateTime);
+                string directionRefEscaped = EscapeJavaScriptString(g.DirectionRef);
+                string mapDatumEscaped = EscapeJavaScriptString(g.MapDatum);
+                // Coordinates are written as bare numbers in invariant culture so they stay valid
+                // JavaScript literals under any system locale.
+                return $"    [{g.Latitude.ToString(CultureInfo.InvariantCulture)}, {g.Longitude.ToString(CultureInfo.InvariantCulture)}, " +
+                       $"'{fileName}', {currentIndex + 1}, {directionStr}, " +
+                       $"'{filePathEscaped}', '{thumbnailBase64}', '{dateTimeEscaped}', " +
+                       $"'{altitudeEscaped}', '{fileSizeEscaped}', '{titleEscaped}', " +
+                       $"'{originalDateTimeEscaped}', '{digitizedDateTimeEscaped}', " +
+                       $"'{directionRefEscaped}', '{mapDatumEscaped}']";
+            }));
         }
 
         /// <summary>

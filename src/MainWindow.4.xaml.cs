@@ -556,7 +556,7 @@ namespace MapPhotoExplorer
                         }
                         else if (!_locationCache.ContainsKey("osm_" + locationKey))
                         {
-                            _ = FetchOsmLocation(gpsData.Latitude, gpsData.Longitude);
+                            _ = LoadOsmLocationForCoordinatesAsync(gpsData.Latitude, gpsData.Longitude);
                         }
                     }
                 });
@@ -693,6 +693,7 @@ namespace MapPhotoExplorer
                 }
 
                 SetupTooltipsForLocalization();
+                InitializeLocalizedUI();
                 UpdateGsiMapMenuVisibility();
 
                 if (MapTypeButtonText != null)
@@ -708,7 +709,7 @@ namespace MapPhotoExplorer
                 RefreshDetailsPanelForSelectedFile();
                 // Redraws the markers so their texts follow the new language; the refresh has no
                 // cancellation token.
-                UpdateMapWithSelectedFiles(false, default(CancellationToken));
+                _ = UpdateMapWithCurrentFilesAsync(default(CancellationToken));
                 // Addresses are fetched again because cached texts are in the language that was
                 // active when they were fetched.
                 ReloadAddressesForVisibleItems();

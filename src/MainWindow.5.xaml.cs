@@ -376,6 +376,11 @@ namespace MapPhotoExplorer
 								if (item != null)
 								{
 									item.ExifInfo = exifInfo;
+									// 住所列の表示中は、位置のある写真の住所を取得
+									if (ViewModel.ShowAddress && exifInfo.HasGpsInfo && string.IsNullOrEmpty(item.Address))
+									{
+										_ = LoadAddressForItem(item);
+									}
 								}
 							});
 						}
@@ -543,15 +548,6 @@ namespace MapPhotoExplorer
 		#region ウィンドウイベント処理
 
 		// ウィンドウロード完了時の処理
-		private async void Window_Loaded(object sender, RoutedEventArgs e)
-		{
-			// The menu checks are synced before WebView2 starts, so they are right even if the map
-			// is slow to load or fails.
-			UpdateHeaderDisplayMenuState();
-			// WebView2の初期化を追加
-			await InitializeWebView2();
-		}
-
 		#endregion
 	}
 }

@@ -58,6 +58,11 @@ namespace MapPhotoExplorer
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            // The menu checks are synced before WebView2 starts, so they are right even if the map
+            // is slow to load or fails.
+            UpdateHeaderDisplayMenuState();
+            InitializeUISettings();
+            UpdateGsiMapMenuVisibility();
             UpdateMarkerMenuState();
             UpdateMapTypeMenuState();
             UpdateMapTypeButton(_currentMapType);

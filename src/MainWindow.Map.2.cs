@@ -51,7 +51,7 @@ namespace MapPhotoExplorer
                     _currentMarkerType = markerType;
 
                     // 地図をリロード
-                    UpdateMapWithSelectedFiles(false, CancellationToken.None);
+                    _ = UpdateMapWithCurrentFilesAsync(CancellationToken.None);
                 }
             }
             catch (Exception ex)
@@ -68,7 +68,7 @@ namespace MapPhotoExplorer
                 // ボタンテキストを更新
                 if (MarkerButtonText != null)
                 {
-                    MarkerButtonText.Text = "マーカー";
+                    MarkerButtonText.Text = displayText;
                 }
 
                 // ボタン画像を更新
@@ -125,7 +125,7 @@ namespace MapPhotoExplorer
                     }
 
                     // 地図を再読み込み
-                    UpdateMapWithSelectedFiles(false, CancellationToken.None);
+                    _ = UpdateMapWithCurrentFilesAsync(CancellationToken.None);
                 }
             }
             catch (Exception ex)

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Wpf;
 using System.Windows.Media.Imaging;
+using System.Globalization;
 // Microsoft.Web.WebView2.Core は必要時のみ明示的にusing
 using WpfMenuItem = System.Windows.Controls.MenuItem;
 
@@ -84,7 +85,7 @@ namespace MapPhotoExplorer
                 }
                 else
                 {
-                    FetchOsmLocation(gpsData.Latitude, gpsData.Longitude);
+                    _ = LoadOsmLocationForCoordinatesAsync(gpsData.Latitude, gpsData.Longitude);
                 }
             }
         }
@@ -146,7 +147,7 @@ namespace MapPhotoExplorer
         }
 
         /// <summary>
-        /// The item's Tag becomes the map type. The zoom is recalculated (skipZoom false).
+        /// The item's Tag becomes the map type. The view is fitted to the markers again.
         /// </summary>
         private void MapTypeComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
@@ -160,7 +161,7 @@ namespace MapPhotoExplorer
                     if (!string.IsNullOrEmpty(tag))
                     {
                         _currentMapType = tag;
-                        UpdateMapWithSelectedFiles(skipZoom: false);
+                        _ = UpdateMapWithCurrentFilesAsync(CancellationToken.None, preserveMapCenter: false);
                     }
                 }
             }
@@ -215,8 +216,8 @@ namespace MapPhotoExplorer
                     // ボタンのテキストとアイコンを更新
                     UpdateMapTypeButton(mapType, menuItem.Header?.ToString() ?? "");
 
-                    // skipZoom true keeps the current view zoom across a type change.
-                    UpdateMapWithSelectedFiles(skipZoom: true);
+                    // preserveMapCenter keeps the current view across a type change.
+                    _ = UpdateMapWithCurrentFilesAsync(CancellationToken.None, preserveMapCenter: true);
 
                     // 地図プロバイダが切り替わった場合、詳細パネルを再表示
                     if (GetMapProvider(previousMapType) != GetMapProvider(mapType))
@@ -236,7 +237,7 @@ namespace MapPhotoExplorer
             catch (Exception ex) { AppLogger.Warn($"Error changing map type: {ex.Message}", ex); }
         }
 
-        private void UpdateMapTypeButton(string mapType, string displayText)
+        private void UpdateMapTypeButton(string mapType, string displayText = "")
         {
             try
             {
@@ -321,6 +322,246 @@ namespace MapPhotoExplorer
         private void MarkerButton_ContextMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs e)
         {
             UpdateMarkerMenuState();
+        }
+
+        #endregion
+
+        #region OpenStreetMap / 地理院地図（Leaflet）
+
+        public partial class GpsData
+        {
+            public double Latitude { get; set; }
+            public double Longitude { get; set; }
+
+            /// <summary>撮影方向（度）。ない場合は null</summary>
+            public double? Direction { get; set; }
+        }
+
+        /// <summary>
+        /// Google map types draw through ShowGpsOnGoogleMap; every other type (OpenStreetMap,
+        /// GSI) gets the same page built on Leaflet, with its tile layer from GetTileLayerScript:
+        /// the same marker data and kinds, hover popup, click, double click and drag callbacks.
+        /// </summary>
+        private void ShowGpsOnMap(List<GpsData> gpsDataList, bool preserveMapCenter)
+        {
+            if (_currentMapType.StartsWith("Google"))
+            {
+                _ = ShowGpsOnGoogleMap(gpsDataList, preserveMapCenter);
+                return;
+            }
+
+            if (_mapWebView?.CoreWebView2 == null || gpsDataList == null || gpsDataList.Count == 0)
+            {
+                ShowNoGpsMessage();
+                return;
+            }
+
+            RebuildGpsDataCache(gpsDataList);
+            string markersJs = BuildMarkerDataJs(gpsDataList);
+            int mapMaxZoom = GetMaxZoomLevel(_currentMapType);
+            int effectiveZoom = Math.Min(_mapZoomLevel, mapMaxZoom);
+            var (centerLatStr, centerLonStr) = GetMapCenter(gpsDataList, preserveMapCenter);
+            string htmlLanguage = LocalizationHelper.JpEn("ja", "en");
+
+            // Inside this interpolated verbatim string, CSS and JS braces are doubled as {{ }} and
+            // HTML double quotes as "", so single quotes are used for attributes.
+            string mapHtml = $@"
+<!DOCTYPE html>
+<html lang='{htmlLanguage}'>
+<head>
+    <meta charset='UTF-8'>
+    <meta name='viewport' content='width=device-width, initial-scale=1.0'>
+    <!-- Cache buster: {DateTime.Now.Ticks} -->
+    <link rel='stylesheet' href='https://unpkg.com/leaflet@1.9.4/dist/leaflet.css' />
+    <script src='https://unpkg.com/leaflet@1.9.4/dist/leaflet.js'></script>
+    <style>
+        body {{ margin: 0; padding: 0; }}
+        #map {{ width: 100%; height: 100vh; }}
+        .number-marker {{ width: 26px; height: 26px; line-height: 26px; border-radius: 50%; background: #0078d4; border: 3px solid #ffffff; color: #ffffff; font: bold 14px Arial, sans-serif; text-align: center; box-shadow: 0 0 3px rgba(0,0,0,0.5); }}
+        .file-name-marker {{ display: inline-block; white-space: nowrap; padding: 1px 4px; background: rgba(255,255,255,0.85); border: 1px solid #888888; border-radius: 3px; color: #303030; font: bold 12px Arial, sans-serif; }}
+        .leaflet-div-icon {{ background: transparent; border: none; }}
+    </style>
+</head>
+<body>
+    <div id='map'></div>
+    <script>
+        // HTMLエスケープ関数（XSS対策）
+        function escapeHtml(str) {{
+            if (!str) return str || '';
+            return String(str).replace(/&/g, '&amp;').replace(/</g, '&lt;').replace(/>/g, '&gt;').replace(/""/g, '&quot;').replace(/'/g, '&#39;');
+        }}
+
+        var markers = [
+{markersJs}
+        ];
+        var markerType = '{_currentMarkerType}';
+        // サムネイル画像マーカー選択時はマーカー自体がサムネイルのため、ホバーではファイル名のみ表示
+        var popupHoverThumbnail = (markerType !== 'Thumbnail');
+
+        // 地図の初期化（maxZoomを超えないように制限）
+        var map = L.map('map', {{ maxZoom: {mapMaxZoom}, doubleClickZoom: false }})
+            .setView([{centerLatStr}, {centerLonStr}], {effectiveZoom});
+{GetTileLayerScript()}
+
+        // ズーム変更・地図移動イベント
+        map.on('zoomend', function() {{
+            chrome.webview.hostObjects.mapHost.MapZoomChanged(map.getZoom());
+        }});
+        map.on('moveend', function() {{
+            var center = map.getCenter();
+            chrome.webview.hostObjects.mapHost.MapCenterChanged(center.lat.toString(), center.lng.toString());
+        }});
+
+        // マーカーを追加
+        markers.forEach(function(markerData) {{
+            var lat = markerData[0];
+            var lng = markerData[1];
+            var fileName = markerData[2];
+            var markerNumber = markerData[3];
+            var direction = markerData[4];
+            var thumbnailBase64 = markerData[6];
+
+            var markerOptions = {{ draggable: true, title: fileName }};
+            if (markerType === 'ImgDirection' && direction !== null) {{
+                // 撮影方向マーカー
+                markerOptions.icon = L.divIcon({{
+                    html: '<svg width=""30"" height=""30"" viewBox=""0 0 30 30"" style=""transform: rotate(' + direction + 'deg);""><path d=""M15 2 L25 27 L15 21 L5 27 Z"" fill=""#0078d4"" fill-opacity=""0.8"" stroke=""#ffffff"" stroke-width=""2""/></svg>',
+                    iconSize: [30, 30],
+                    iconAnchor: [15, 15]
+                }});
+            }} else if (markerType === 'FileName') {{
+                // ファイル名マーカー
+                markerOptions.icon = L.divIcon({{
+                    html: '<span class=""file-name-marker"">' + escapeHtml(fileName) + '</span>',
+                    iconSize: null,
+                    iconAnchor: [0, 10]
+                }});
+            }} else if (markerType === 'Thumbnail' && thumbnailBase64) {{
+                // サムネイル画像マーカー
+                markerOptions.icon = L.icon({{
+                    iconUrl: thumbnailBase64,
+                    iconSize: [80, 60],
+                    iconAnchor: [40, 30]
+                }});
+            }} else if (markers.length > 1) {{
+                // 複数選択時は番号付きマーカー
+                markerOptions.icon = L.divIcon({{
+                    html: '<div class=""number-marker"">' + markerNumber + '</div>',
+                    iconSize: [32, 32],
+                    iconAnchor: [16, 16]
+                }});
+            }}
+
+            var marker = L.marker([lat, lng], markerOptions).addTo(map);
+
+            // ホバー時の処理（サムネイル/ファイル名表示）
+            var hoverHtml = '<div style=""font-family: Arial, sans-serif; text-align: center;"">';
+            if (popupHoverThumbnail && thumbnailBase64) {{
+                hoverHtml += '<img src=""' + thumbnailBase64 + '"" style=""max-width: 100px; max-height: 100px; display: block; margin: 0 auto;"" />';
+            }}
+            hoverHtml += '<p style=""margin: ' + (popupHoverThumbnail && thumbnailBase64 ? '4px' : '0') + ' auto 0 auto; font-size: 11px; white-space: nowrap;""><strong>' + escapeHtml(fileName) + '</strong></p></div>';
+            marker.bindTooltip(hoverHtml, {{ direction: 'top', offset: [0, -12] }});
+
+            // マーカークリック時に詳細情報を表示
+            marker.on('click', function() {{
+                window.chrome.webview.hostObjects.sync.mapHost.ShowFileDetailsFromMarker(fileName);
+            }});
+
+            // マーカーダブルクリックで、関連アプリケーションでファイルを開く
+            marker.on('dblclick', function() {{
+                window.chrome.webview.hostObjects.sync.mapHost.OpenFileFromMarker(fileName);
+            }});
+
+            // ドラッグ終了イベント
+            marker.on('dragend', function() {{
+                var newPos = marker.getLatLng();
+                chrome.webview.hostObjects.mapHost.MarkerMoved(fileName, newPos.lat.toString(), newPos.lng.toString());
+            }});
+        }});
+
+        // マーカーの表示位置を調整（地図種別切り替え時は現在の位置を維持）
+        var preserveMapCenter = {preserveMapCenter.ToString().ToLower()};
+        if (!preserveMapCenter) {{
+            if (markers.length === 1) {{
+                map.setView([markers[0][0], markers[0][1]], Math.min({_mapZoomLevel}, {mapMaxZoom}));
+            }} else if (markers.length > 1) {{
+                map.fitBounds(markers.map(function(m) {{ return [m[0], m[1]]; }}), {{ padding: [40, 40] }});
+            }}
+        }}
+    </script>
+</body>
+</html>";
+
+            // NavigateToString replaces the whole page, so every call rebuilds the map, markers
+            // and host-object listeners from scratch.
+            _mapWebView.CoreWebView2.NavigateToString(mapHtml);
+        }
+
+        /// <summary>
+        /// A marker was dragged on the map: after the user agrees, the new position is written
+        /// into the photo through ExifTool and the list and details panel follow it. The map is
+        /// drawn again keeping the view either way, so after a "no" or a failure the marker goes
+        /// back to the position the file holds.
+        /// </summary>
+        internal async void HandleMarkerMoved(string fileName, string latitude, string longitude)
+        {
+            try
+            {
+                if (_gpsDataCache.TryGetValue(fileName, out GpsData? gpsData)
+                    && double.TryParse(latitude, NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
+                    && double.TryParse(longitude, NumberStyles.Float, CultureInfo.InvariantCulture, out double lng))
+                {
+                    string position = $"{lat.ToString("F6", CultureInfo.InvariantCulture)}, {lng.ToString("F6", CultureInfo.InvariantCulture)}";
+                    var answer = MessageBox.Show(
+                        LocalizationHelper.JpEn($"{fileName} の位置情報を変更しますか？\n{position}", $"Change the location of {fileName}?\n{position}"),
+                        aplTitle, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                    if (answer == MessageBoxResult.Yes)
+                    {
+                        string filePath = gpsData.FilePath;
+                        bool written = _exifToolService != null
+                            && await Task.Run(() => _exifToolService.WriteGpsPosition(filePath, lat, lng));
+                        if (written)
+                        {
+                            var item = ViewModel?.FileItems.FirstOrDefault(i => string.Equals(i.FullPath, filePath, StringComparison.OrdinalIgnoreCase));
+                            if (item != null)
+                            {
+                                item.HasGpsInfo = true;
+                                item.Latitude = lat.ToString("F6", CultureInfo.InvariantCulture);
+                                item.Longitude = lng.ToString("F6", CultureInfo.InvariantCulture);
+                                item.Address = string.Empty;
+                            }
+                            _currentSelectedFileName = fileName;
+                        }
+                        else
+                        {
+                            MessageBox.Show(
+                                LocalizationHelper.JpEn("位置情報を書き込めませんでした。", "Could not write the location."),
+                                aplTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Warn("Error handling moved marker: " + ex.Message, ex);
+            }
+
+            // 地図を再描画（キャッシュはファイルから再構築される）してから詳細パネルを更新
+            await UpdateMapWithCurrentFilesAsync(CancellationToken.None, preserveMapCenter: true);
+            RefreshDetailsPanelForSelectedFile();
+        }
+
+        /// <summary>
+        /// 日本語では日本語の地理院地図レイヤーを表示して英語版を隠し、それ以外の言語では英語版のみを表示する
+        /// </summary>
+        private void UpdateGsiMapMenuVisibility()
+        {
+            Visibility japanese = LocalizationHelper.IsJapanese ? Visibility.Visible : Visibility.Collapsed;
+            foreach (var menuItem in new[] { GsiStandardMenuItem, GsiPaleMenuItem, GsiPhotoMenuItem, GsiBlankMenuItem, GsiHillshadeMenuItem, GsiSlopeMenuItem, GsiLandsatMenuItem })
+            {
+                menuItem.Visibility = japanese;
+            }
+            GsiEnglishMenuItem.Visibility = LocalizationHelper.IsJapanese ? Visibility.Collapsed : Visibility.Visible;
         }
 
         #endregion

@@ -1,4 +1,3 @@
-using Magick;
 using MetadataExtractor.Formats.Exif;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;

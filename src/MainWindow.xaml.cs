@@ -56,6 +56,19 @@ namespace MapPhotoExplorer
         private string _lastFolderPath = string.Empty;
         private string _typeAheadSearchString = ""; // タイプアヘッド検索用
         private DateTime _lastTypeAheadTime = DateTime.MinValue; // タイプアヘッド検索の最終時刻
+        /// <summary>アプリのローカルデータフォルダ（setting.xml・WebView2 データ・地図サムネイル。地図ページには https://MapFiles/ として公開）</summary>
+        internal static readonly string localAppFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LormeRia", "MapPhotoExplorer");
+        /// <summary>アプリケーション名（ウィンドウタイトル・メッセージボックスの見出し）</summary>
+        private const string aplTitle = "MapPhotoExplorer";
+        /// <summary>Google Maps API キー（設定ダイアログで変更、設定ファイルには暗号化して保存）</summary>
+        internal string googleMapsApiKey = string.Empty;
+        /// <summary>ExifTool サービス（ExifTool が見つからない場合は null）</summary>
+        private readonly ExifToolService? _exifToolService = ExifToolService.TryCreate();
+        /// <summary>Nominatim への要求を 1 件ずつに制限する</summary>
+        private readonly SemaphoreSlim _nominatimSemaphore = new SemaphoreSlim(1, 1);
+        /// <summary>最後の Nominatim 要求の完了時刻（UTC）</summary>
+        private DateTime _nominatimLastRequest = DateTime.MinValue;
 
         #endregion
 

@@ -49,6 +49,29 @@ namespace MapPhotoExplorer.Services
             }
         }
 
+        /// <summary>
+        /// Creates (or rewrites) the Send To shortcut to the running exe. True when it was saved.
+        /// </summary>
+        public static bool Register()
+        {
+            try
+            {
+                string? exePath = ExePath;
+                if (string.IsNullOrEmpty(exePath))
+                {
+                    return false;
+                }
+
+                UseShortcut(shortcut => SetTarget(shortcut, exePath));
+                return File.Exists(ShortcutPath);
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Warn("Error registering Send To shortcut: " + ex.Message, ex);
+                return false;
+            }
+        }
+
         private static void SetTarget(dynamic shortcut, string exePath)
         {
             shortcut.TargetPath = exePath;

@@ -100,9 +100,9 @@ namespace MapPhotoExplorer
             await PasteInto(ViewModel?.CurrentPath);
         }
 
-        private async void DeleteMenuItem_Click(object sender, RoutedEventArgs e)
+        private void DeleteMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            await DeletePaths(SelectedFileItems.Select(i => i.FullPath).ToList());
+            DeletePaths(SelectedFileItems.Select(i => i.FullPath).ToList());
         }
 
         private void RenameMenuItem_Click(object sender, RoutedEventArgs e)
@@ -147,11 +147,11 @@ namespace MapPhotoExplorer
             await PasteInto(_contextMenuTreeItem?.FullPath);
         }
 
-        private async void TreeDeleteMenuItem_Click(object sender, RoutedEventArgs e)
+        private void TreeDeleteMenuItem_Click(object sender, RoutedEventArgs e)
         {
             if (_contextMenuTreeItem != null)
             {
-                await DeletePaths(new List<string> { _contextMenuTreeItem.FullPath });
+                DeletePaths(new List<string> { _contextMenuTreeItem.FullPath });
             }
         }
 
@@ -261,7 +261,7 @@ namespace MapPhotoExplorer
         }
 
         /// <summary>確認の後、ファイル・フォルダをごみ箱へ移動する</summary>
-        private async Task DeletePaths(List<string> paths)
+        private void DeletePaths(List<string> paths)
         {
             if (paths.Count == 0 || MessageBox.Show(
                     LocalizationHelper.ErrorMessages.DeleteConfirmation(paths.Count),
@@ -276,17 +276,15 @@ namespace MapPhotoExplorer
             {
                 try
                 {
-                    await Task.Run(() =>
+                    // シェルのごみ箱操作はダイアログを出すことがあるので UI スレッドで行う
+                    if (Directory.Exists(path))
                     {
-                        if (Directory.Exists(path))
-                        {
-                            FileSystem.DeleteDirectory(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
-                        }
-                        else
-                        {
-                            FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
-                        }
-                    });
+                        FileSystem.DeleteDirectory(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                    }
+                    else
+                    {
+                        FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
+                    }
                     deleted.Add(path);
                 }
                 catch (OperationCanceledException)
@@ -648,7 +646,7 @@ namespace MapPhotoExplorer
             }
             else if (key == Key.Delete && FileListView.SelectedItems.Count > 0)
             {
-                await DeletePaths(SelectedFileItems.Select(i => i.FullPath).ToList());
+                DeletePaths(SelectedFileItems.Select(i => i.FullPath).ToList());
             }
             else if (key == Key.F2 && FileListView.SelectedItem is FileItem renameItem)
             {

@@ -13,6 +13,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using System.Xml;
 
 namespace MapPhotoExplorer
@@ -25,6 +26,8 @@ namespace MapPhotoExplorer
         // 書き込み可否の確認結果（ドラッグ中に毎回ファイルを作らないよう、フォルダごとに覚える）
         private string? _writableCheckPath;
         private bool _writableCheckResult;
+        // 読み込み中の写真列
+        private Task? _photoColumnsLoad;
 
         #region 初期化
 
@@ -255,7 +258,8 @@ namespace MapPhotoExplorer
                     AddToNavigationHistory(ViewModel.CurrentPath);
                 }
                 UpdateNavigationButtons();
-                AddressComboBox.Text = ViewModel.CurrentPath;
+                // 履歴リストの並べ替え（選択項目の削除）の後に表示するよう遅らせる
+                Dispatcher.BeginInvoke(() => AddressComboBox.Text = ViewModel.CurrentPath, DispatcherPriority.Background);
                 BuildBreadcrumb();
             }
             else if (e.PropertyName == nameof(MainViewModel.DetailView))
@@ -306,16 +310,27 @@ namespace MapPhotoExplorer
                 return;
             }
 
-            if (ViewModel.ShowImageWidth || ViewModel.ShowImageHeight ||
-                ViewModel.ShowHorizontalResolution || ViewModel.ShowVerticalResolution)
+            // The view model raises this once for the icons and once for the GPS pass; a column
+            // load still running from the first is not started again beside it.
+            if (_photoColumnsLoad == null || _photoColumnsLoad.IsCompleted)
             {
-                _ = LoadImageMetadataForVisibleItems();
+                _photoColumnsLoad = LoadPhotoColumnsAsync();
             }
-            _ = LoadExifMetadataForVisibleItems();
             if (ViewModel.CurrentViewMode != ViewMode.Details)
             {
                 _ = ApplyViewMode(ViewModel.CurrentViewMode);
             }
+        }
+
+        /// <summary>表示中の写真列（サイズ・解像度、撮影日時などのメタデータ）を順に読み込む</summary>
+        private async Task LoadPhotoColumnsAsync()
+        {
+            if (ViewModel != null && (ViewModel.ShowImageWidth || ViewModel.ShowImageHeight ||
+                ViewModel.ShowHorizontalResolution || ViewModel.ShowVerticalResolution))
+            {
+                await LoadImageMetadataForVisibleItems();
+            }
+            await LoadExifMetadataForVisibleItems();
         }
 
         #endregion

@@ -547,7 +547,6 @@ namespace MapPhotoExplorer
 
 		#region ウィンドウイベント処理
 
-		// ウィンドウロード完了時の処理
 		#endregion
 	}
 }

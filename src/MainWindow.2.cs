@@ -217,7 +217,7 @@ namespace MapPhotoExplorer
 
             // マーカークリック時に詳細情報を表示
             marker.addListener('click', function() {{
-                window.chrome.webview.hostObjects.sync.mapHost.ShowFileDetailsFromMarker(fileName);
+                if (popupClickExif) window.chrome.webview.hostObjects.sync.mapHost.ShowFileDetailsFromMarker(fileName);
             }});
 
             // マーカーダブルクリックで、関連アプリケーションでファイルを開く

@@ -408,10 +408,7 @@ namespace MapPhotoExplorer
                 {
                     failed.Add(photo.Name);
                 }
-                if (ViewModel != null)
-                {
-                    await ViewModel.LoadGpsInfoForItemAsync(photo);
-                }
+                photo.HasGpsInfo = await Task.Run(() => ExifGpsChecker.HasGpsInfo(path));
                 photo.Latitude = string.Empty;
                 photo.Longitude = string.Empty;
                 photo.Address = string.Empty;

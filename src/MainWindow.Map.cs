@@ -395,6 +395,7 @@ namespace MapPhotoExplorer
 {markersJs}
         ];
         var markerType = '{_currentMarkerType}';
+        var popupClickExif = {_popupClickExif.ToString().ToLower()};
         // サムネイル画像マーカー選択時はマーカー自体がサムネイルのため、ホバーではファイル名のみ表示
         var popupHoverThumbnail = (markerType !== 'Thumbnail');
 
@@ -464,7 +465,7 @@ namespace MapPhotoExplorer
 
             // マーカークリック時に詳細情報を表示
             marker.on('click', function() {{
-                window.chrome.webview.hostObjects.sync.mapHost.ShowFileDetailsFromMarker(fileName);
+                if (popupClickExif) window.chrome.webview.hostObjects.sync.mapHost.ShowFileDetailsFromMarker(fileName);
             }});
 
             // マーカーダブルクリックで、関連アプリケーションでファイルを開く
@@ -474,7 +475,7 @@ namespace MapPhotoExplorer
 
             // ドラッグ終了イベント
             marker.on('dragend', function() {{
-                var newPos = marker.getLatLng();
+                var newPos = marker.getLatLng().wrap();
                 chrome.webview.hostObjects.mapHost.MarkerMoved(fileName, newPos.lat.toString(), newPos.lng.toString());
             }});
         }});
@@ -529,6 +530,10 @@ namespace MapPhotoExplorer
                                 item.Latitude = lat.ToString("F6", CultureInfo.InvariantCulture);
                                 item.Longitude = lng.ToString("F6", CultureInfo.InvariantCulture);
                                 item.Address = string.Empty;
+                                if (ViewModel!.ShowAddress)
+                                {
+                                    _ = LoadAddressForItem(item);
+                                }
                             }
                             _currentSelectedFileName = fileName;
                         }

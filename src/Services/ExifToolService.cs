@@ -121,6 +121,15 @@ namespace MapPhotoExplorer.Services
         {
             try
             {
+                if (VideoFileHelper.IsVideoFile(filePath))
+                {
+                    // 動画は ExifClass が読む QuickTime の GPS 座標（符号付き "lat, lon"）に書く
+                    string position = latitude.ToString("R", CultureInfo.InvariantCulture) + ", "
+                        + longitude.ToString("R", CultureInfo.InvariantCulture);
+                    Run("-overwrite_original", "-Keys:GPSCoordinates=" + position,
+                        "-UserData:GPSCoordinates=" + position, filePath);
+                    return true;
+                }
                 Run("-overwrite_original",
                     "-GPSLatitude=" + Math.Abs(latitude).ToString("R", CultureInfo.InvariantCulture),
                     "-GPSLatitudeRef=" + (latitude < 0 ? "S" : "N"),
@@ -141,7 +150,14 @@ namespace MapPhotoExplorer.Services
         {
             try
             {
-                Run("-overwrite_original", "-gps:all=", filePath);
+                if (VideoFileHelper.IsVideoFile(filePath))
+                {
+                    Run("-overwrite_original", "-Keys:GPSCoordinates=", "-UserData:GPSCoordinates=", filePath);
+                }
+                else
+                {
+                    Run("-overwrite_original", "-gps:all=", filePath);
+                }
                 return true;
             }
             catch (Exception ex)

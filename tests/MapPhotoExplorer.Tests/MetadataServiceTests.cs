@@ -16,10 +16,11 @@ public class MetadataServiceTests
     }
 
     [Fact]
-    public void ExifTool_WritesAPhotosPosition_ThenRemovesIt()
+    public void ExifTool_WritesAPhotosAndAVideosPosition_ThenRemovesThem()
     {
         var service = ExifTool();
         string path = ExifClassTests.WriteJpeg(p => p.SetValue(ExifTag.DateTimeOriginal, "2021:06:07 08:09:10"));
+        string video = Path.Combine(Path.GetTempPath(), $"mpe_{Guid.NewGuid():N}.mp4");
         try
         {
             Assert.False(ExifGpsChecker.HasGpsInfo(path));
@@ -39,10 +40,21 @@ public class MetadataServiceTests
             Assert.False(ExifGpsChecker.HasGpsInfo(path));
             Assert.Null(service.ExtractFieldFromJson(service.GetAllMetadataAsJson(path), MetadataConstants.ExifTagGroup.Latitude));
             Assert.Equal(new DateTime(2021, 6, 7, 8, 9, 10), new ExifClass(path).DateTaken);
+
+            // A video keeps its position in the QuickTime GPS coordinates that ExifClass reads.
+            File.Copy(ExifClassTests.TestDataPath("gps_video.mp4"), video);
+            Assert.True(service.WriteGpsPosition(video, -33.8568, -151.2153));
+            var clip = new ExifClass(video);
+            Assert.Equal(-33.8568, double.Parse(clip.Latitude, System.Globalization.CultureInfo.InvariantCulture), 4);
+            Assert.Equal(-151.2153, double.Parse(clip.Longitude, System.Globalization.CultureInfo.InvariantCulture), 4);
+
+            Assert.True(service.RemoveGpsInfo(video));
+            Assert.False(ExifGpsChecker.HasGpsInfo(video));
         }
         finally
         {
             File.Delete(path);
+            File.Delete(video);
         }
     }
 

@@ -59,7 +59,7 @@ namespace MapPhotoExplorer
             CutMenuItem.IsEnabled = any;
             PasteMenuItem.IsEnabled = _clipboardData.HasValidDataOrSystemClipboard() && IsCurrentDirectoryWritable();
             DeleteMenuItem.IsEnabled = any;
-            RenameMenuItem.IsEnabled = selected.Count == 1;
+            RenameMenuItem.IsEnabled = selected.Count == 1 && ViewModel?.CurrentViewMode == ViewMode.Details;
             EditGpsInfoMenuItem.IsEnabled = photos;
             RemoveGpsInfoMenuItem.IsEnabled = photos;
             OpenInGoogleMapsMenuItem.IsEnabled = selected.Count == 1 && selected[0].HasGpsInfo;
@@ -149,9 +149,25 @@ namespace MapPhotoExplorer
 
         private void TreeDeleteMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            if (_contextMenuTreeItem != null)
+            if (_contextMenuTreeItem is FileSystemItem node && ViewModel != null)
             {
-                DeletePaths(new List<string> { _contextMenuTreeItem.FullPath });
+                DeletePaths(new List<string> { node.FullPath });
+                // 削除したフォルダのノードを親から取り除く
+                if (!Directory.Exists(node.FullPath))
+                {
+                    RemoveTreeNode(ViewModel.RootItems, node);
+                }
+            }
+        }
+
+        private static void RemoveTreeNode(IEnumerable<FileSystemItem> parents, FileSystemItem node)
+        {
+            foreach (var parent in parents)
+            {
+                if (!parent.Children.Remove(node))
+                {
+                    RemoveTreeNode(parent.Children, node);
+                }
             }
         }
 
@@ -243,7 +259,7 @@ namespace MapPhotoExplorer
             try
             {
                 var (paths, isCut) = _clipboardData.GetPasteData();
-                if (paths.Count == 0)
+                if (paths.Count == 0 || RefuseFolderIntoItself(paths, folder))
                 {
                     return;
                 }
@@ -299,11 +315,15 @@ namespace MapPhotoExplorer
             }
 
             ViewModel?.RemoveFileItemsByPaths(deleted);
-            // 表示中のフォルダ自体を削除した場合は親フォルダへ
+            // 表示中のフォルダ（またはその上のフォルダ）を削除した場合は、まだある最も近い親フォルダへ
             string? current = ViewModel?.CurrentPath;
             if (!string.IsNullOrEmpty(current) && !Directory.Exists(current))
             {
                 string? parent = Path.GetDirectoryName(current);
+                while (!string.IsNullOrEmpty(parent) && !Directory.Exists(parent))
+                {
+                    parent = Path.GetDirectoryName(parent);
+                }
                 if (!string.IsNullOrEmpty(parent))
                 {
                     ViewModel?.NavigateToPath(parent);
@@ -460,6 +480,11 @@ namespace MapPhotoExplorer
 
         private void StartRename(FileItem item)
         {
+            // 編集ボックスは詳細表示の名前列にしかない
+            if (ViewModel?.CurrentViewMode != ViewMode.Details)
+            {
+                return;
+            }
             if (_currentEditingItem != null)
             {
                 CommitRename(_originalEditingName ?? _currentEditingItem.Name);
@@ -475,6 +500,7 @@ namespace MapPhotoExplorer
                 if (FileListView.ItemContainerGenerator.ContainerFromItem(item) is ListViewItem container
                     && FindVisibleTextBox(container) is TextBox box)
                 {
+                    box.SetCurrentValue(TextBox.TextProperty, item.Name);
                     box.Focus();
                     box.Select(0, item.IsDirectory ? box.Text.Length : Path.GetFileNameWithoutExtension(box.Text).Length);
                 }
@@ -655,6 +681,8 @@ namespace MapPhotoExplorer
             }
             else if (ctrl && key == Key.V)
             {
+                // await の後では遅いので、先に処理済みにする
+                e.Handled = true;
                 await PasteInto(ViewModel?.CurrentPath);
             }
             else

@@ -63,7 +63,11 @@ namespace MapPhotoExplorer
                         }
                         else
                         {
-                            await Task.Run(() => Directory.Move(sourcePath, destPath));
+                            // Directory.Move は別のドライブへは移せないので、コピーしてから元を削除する
+                            if (string.Equals(System.IO.Path.GetPathRoot(sourcePath), System.IO.Path.GetPathRoot(destPath), StringComparison.OrdinalIgnoreCase))
+                                await Task.Run(() => Directory.Move(sourcePath, destPath));
+                            else
+                                await Task.Run(() => { CopyDirectory(sourcePath, destPath); Directory.Delete(sourcePath, true); });
                             // Only an item moved out of the folder on screen leaves the list.
                             // Moves between other folders need no list change.
                             if (string.Equals(System.IO.Path.GetDirectoryName(sourcePath), ViewModel?.CurrentPath, StringComparison.OrdinalIgnoreCase))

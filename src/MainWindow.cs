@@ -295,6 +295,8 @@ namespace MapPhotoExplorer
             try
             {
                 _isDragging = true;
+                // ドラッグはクリックではないので、ゆっくりした 2 回目のクリックによる名前の変更を始めない
+                _renameDelayTimer?.Stop();
 
                 // Paths that no longer exist on disk are dropped from the data object. If none
                 // remain, no drag starts.
@@ -491,22 +493,7 @@ namespace MapPhotoExplorer
                     return;
                 }
 
-                // フォルダを自分自身またはサブフォルダへ移動・コピーしない
-                foreach (var sourcePath in droppedFiles)
-                {
-                    // Adding the separator keeps "C:\A" from matching the sibling "C:\AB" while
-                    // still catching "C:\A\sub". Comparison ignores case, as Windows paths do. One
-                    // such folder cancels the whole drop.
-                    if (Directory.Exists(sourcePath) &&
-                        (string.Equals(sourcePath, targetPath, StringComparison.OrdinalIgnoreCase) ||
-                         targetPath.StartsWith(sourcePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
-                    {
-                        MessageBox.Show(
-                            LocalizationHelper.JpEn("フォルダを自分自身またはそのサブフォルダに移動/コピーすることはできません。", "Cannot move/copy a folder into itself or its subfolders."),
-                            LocalizationHelper.JpEn("エラー", "Error"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                        return;
-                    }
-                }
+                if (RefuseFolderIntoItself(droppedFiles, targetPath)) return;
 
                 bool isCopy = (e.KeyStates & DragDropKeyStates.ControlKey) == DragDropKeyStates.ControlKey;
                 await ProcessDroppedFiles(droppedFiles, targetPath, isCopy);
@@ -517,6 +504,28 @@ namespace MapPhotoExplorer
                     LocalizationHelper.JpEn("操作中にエラーが発生しました: ", "An error occurred during the operation: ") + ex.Message,
                     LocalizationHelper.JpEn("エラー", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        /// <summary>Tells the user and returns true when a folder would go into itself (drop and paste).</summary>
+        private static bool RefuseFolderIntoItself(IEnumerable<string> sourcePaths, string targetPath)
+        {
+            // フォルダを自分自身またはサブフォルダへ移動・コピーしない
+            foreach (var sourcePath in sourcePaths)
+            {
+                // Adding the separator keeps "C:\A" from matching the sibling "C:\AB" while
+                // still catching "C:\A\sub". Comparison ignores case, as Windows paths do. One
+                // such folder cancels the whole drop or paste.
+                if (Directory.Exists(sourcePath) &&
+                    (string.Equals(sourcePath, targetPath, StringComparison.OrdinalIgnoreCase) ||
+                     targetPath.StartsWith(sourcePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+                {
+                    MessageBox.Show(
+                        LocalizationHelper.JpEn("フォルダを自分自身またはそのサブフォルダに移動/コピーすることはできません。", "Cannot move/copy a folder into itself or its subfolders."),
+                        LocalizationHelper.JpEn("エラー", "Error"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return true;
+                }
+            }
+            return false;
         }
 
         /// <summary>

@@ -410,6 +410,7 @@ namespace MapPhotoExplorer
                     LocalizationHelper.JpEn("エラー", "Error"), MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
+            if (RefuseFolderIntoItself(droppedFiles, targetPath)) return;
 
             // The copy/move choice comes from the key state at the moment of the drop, not from
             // the effect shown during DragOver.

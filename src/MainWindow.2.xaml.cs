@@ -259,7 +259,7 @@ namespace MapPhotoExplorer
         }
 
         // コンテキストメニューが開かれたとき
-        private void SplitViewButton_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        private void SplitViewButton_ContextMenuOpening(object sender, RoutedEventArgs e)
         {
             // Menu checks are re-derived from the actual panel visibility each time the menu
             // opens, so they cannot drift from the layout.

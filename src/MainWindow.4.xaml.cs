@@ -725,7 +725,8 @@ namespace MapPhotoExplorer
         {
             try
             {
-                if (ViewModel != null && FileListView != null)
+                // アイコン表示中は一覧を詳細表示にしない
+                if (ViewModel != null && FileListView != null && ViewModel.CurrentViewMode == ViewMode.Details)
                 {
                     GridView detailView = ViewModel.DetailView;
                     // The view is set to null first so the ListView rebuilds its column headers;

@@ -139,7 +139,7 @@ namespace MapPhotoExplorer
 			ViewPhotoDirectionMenuItem.IsChecked = ViewModel.ShowPhotoDirection;
 		}
 
-		private async Task LoadImageMetadataForVisibleItems()
+		private async Task LoadImageMetadataForVisibleItems(System.Threading.CancellationToken token = default)
 		{
 			try
 			{
@@ -164,6 +164,8 @@ namespace MapPhotoExplorer
 				{
 					foreach (var entry in itemsToProcess)
 					{
+						// 一覧が替わったら止める
+						if (token.IsCancellationRequested) break;
 						try
 						{
 							// Videos get no density, so they are stored with a resolution of 0.
@@ -183,7 +185,7 @@ namespace MapPhotoExplorer
 								Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 								{
 									var item = ViewModel.FileItems.FirstOrDefault(i => i.FullPath == entry.FullPath);
-									if (item == null) return;
+									if (item == null || token.IsCancellationRequested) return;
 
 									item.ImageWidth = width;
 									item.ImageHeight = height;
@@ -207,7 +209,7 @@ namespace MapPhotoExplorer
 							Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 							{
 								var item = ViewModel.FileItems.FirstOrDefault(i => i.FullPath == entry.FullPath);
-								if (item != null)
+								if (item != null && !token.IsCancellationRequested)
 								{
 									item.ImageWidth = pingWidth;
 									item.ImageHeight = pingHeight;
@@ -247,7 +249,7 @@ namespace MapPhotoExplorer
 		/// 表示順や列表示は影響を受けない。
 		/// 取得結果は FileItem.ExifInfo を通じて ListView に反映される。
 		/// </summary>
-		private async Task LoadExifMetadataForVisibleItems()
+		private async Task LoadExifMetadataForVisibleItems(System.Threading.CancellationToken token = default)
 		{
 			try
 			{
@@ -285,6 +287,8 @@ namespace MapPhotoExplorer
 				{
 					foreach (var entry in itemsToProcess)
 					{
+						// 一覧が替わったら止める
+						if (token.IsCancellationRequested) break;
 						try
 						{
 							VideoFileHelper.VideoMetadata metadata;
@@ -373,7 +377,7 @@ namespace MapPhotoExplorer
 							Application.Current.Dispatcher.BeginInvoke(() =>
 							{
 								var item = ViewModel.FileItems.FirstOrDefault(i => i.FullPath == entry.FullPath);
-								if (item != null)
+								if (item != null && !token.IsCancellationRequested)
 								{
 									item.ExifInfo = exifInfo;
 									// 住所列の表示中は、位置のある写真の住所を取得

@@ -26,8 +26,9 @@ namespace MapPhotoExplorer
         // 書き込み可否の確認結果（ドラッグ中に毎回ファイルを作らないよう、フォルダごとに覚える）
         private string? _writableCheckPath;
         private bool _writableCheckResult;
-        // 読み込み中の写真列
+        // 読み込み中の写真列（一覧が替わると止める）
         private Task? _photoColumnsLoad;
+        private CancellationTokenSource _photoColumnsCts = new();
 
         #region 初期化
 
@@ -253,6 +254,7 @@ namespace MapPhotoExplorer
 
             if (e.PropertyName == nameof(MainViewModel.CurrentPath))
             {
+                _photoColumnsCts.Cancel();
                 if (!_isNavigatingFromHistory)
                 {
                     AddToNavigationHistory(ViewModel.CurrentPath);
@@ -280,8 +282,10 @@ namespace MapPhotoExplorer
         /// <summary>読み込みの進捗バーと段階の表示</summary>
         private void ViewModel_GpsLoadingProgress(object? sender, GpsLoadingProgressEventArgs e)
         {
-            LoadingProgressBar.Visibility = Visibility.Visible;
-            LoadingProgressText.Visibility = Visibility.Visible;
+            // 100% は読み込みの完了：完了の通知より後に届くこともあるので、バーを再び表示しない
+            Visibility visibility = e.PercentageDouble >= 100 ? Visibility.Collapsed : Visibility.Visible;
+            LoadingProgressBar.Visibility = visibility;
+            LoadingProgressText.Visibility = visibility;
             LoadingProgressBar.Value = e.PercentageDouble;
             string stageText = e.Stage switch
             {
@@ -310,27 +314,35 @@ namespace MapPhotoExplorer
                 return;
             }
 
-            // The view model raises this once for the icons and once for the GPS pass; a column
-            // load still running from the first is not started again beside it.
-            if (_photoColumnsLoad == null || _photoColumnsLoad.IsCompleted)
-            {
-                _photoColumnsLoad = LoadPhotoColumnsAsync();
-            }
+            // The view model raises this once for the icons and once for the GPS pass, and a
+            // folder left early raises it too: each time, the running column load is stopped and
+            // a new one for the list now shown follows it.
+            _photoColumnsCts.Cancel();
+            _photoColumnsCts = new CancellationTokenSource();
+            _photoColumnsLoad = LoadPhotoColumnsAsync(_photoColumnsLoad, _photoColumnsCts.Token);
             if (ViewModel.CurrentViewMode != ViewMode.Details)
             {
                 _ = ApplyViewMode(ViewModel.CurrentViewMode);
             }
         }
 
-        /// <summary>表示中の写真列（サイズ・解像度、撮影日時などのメタデータ）を順に読み込む</summary>
-        private async Task LoadPhotoColumnsAsync()
+        /// <summary>表示中の写真列（サイズ・解像度、撮影日時などのメタデータ）を、前の読み込みが終わってから順に読み込む</summary>
+        private async Task LoadPhotoColumnsAsync(Task? previous, CancellationToken token)
         {
+            if (previous != null)
+            {
+                await previous;
+            }
+            if (token.IsCancellationRequested)
+            {
+                return;
+            }
             if (ViewModel != null && (ViewModel.ShowImageWidth || ViewModel.ShowImageHeight ||
                 ViewModel.ShowHorizontalResolution || ViewModel.ShowVerticalResolution))
             {
-                await LoadImageMetadataForVisibleItems();
+                await LoadImageMetadataForVisibleItems(token);
             }
-            await LoadExifMetadataForVisibleItems();
+            await LoadExifMetadataForVisibleItems(token);
         }
 
         #endregion
@@ -401,9 +413,18 @@ namespace MapPhotoExplorer
                 return;
             }
 
-            var image = await Task.Run(() => VideoFileHelper.IsVideoFile(filePath)
-                ? ShellThumbnail.GetThumbnail(filePath, 300, 300, false)
-                : LoadImageWithOrientation(filePath, 300));
+            ImageSource? image = null;
+            try
+            {
+                image = await Task.Run(() => VideoFileHelper.IsVideoFile(filePath)
+                    ? ShellThumbnail.GetThumbnail(filePath, 300, 300, false)
+                    : LoadImageWithOrientation(filePath, 300));
+            }
+            catch (Exception ex)
+            {
+                // 読めない画像はプレビューなしで表示し、地図と詳細パネルの更新は続ける
+                AppLogger.Warn($"Preview could not be loaded for {filePath}: {ex.Message}", ex);
+            }
             // 読み込み中に別のファイルが選ばれた場合は表示しない
             if (string.Equals(filePath, _currentPreviewFilePath, StringComparison.OrdinalIgnoreCase))
             {

@@ -14,6 +14,13 @@ namespace MapPhotoExplorer
         {
             if (string.IsNullOrEmpty(path)) return;
 
+            // 同じパスが連続する場合は追加しない（表示中のフォルダの再読み込みでは進む履歴も残す）
+            if (_currentHistoryIndex >= 0 &&
+                _navigationHistory[_currentHistoryIndex] == path)
+            {
+                return;
+            }
+
             // 現在位置より後の履歴を削除（新しいパス移動時）
             if (_currentHistoryIndex < _navigationHistory.Count - 1)
             {
@@ -21,13 +28,6 @@ namespace MapPhotoExplorer
                 // entries, as a browser does.
                 _navigationHistory.RemoveRange(_currentHistoryIndex + 1,
                     _navigationHistory.Count - _currentHistoryIndex - 1);
-            }
-
-            // 同じパスが連続する場合は追加しない
-            if (_navigationHistory.Count > 0 &&
-                _navigationHistory.Last() == path)
-            {
-                return;
             }
 
             _navigationHistory.Add(path);

@@ -232,10 +232,10 @@ namespace MapPhotoExplorer
         }
 
         /// <summary>
-        /// Both menus are refreshed each time before they open, so the check marks follow the
-        /// current state.
+        /// The view-mode and column items are refreshed each time the menu opens (its Opened
+        /// event, raised for a left click's IsOpen too), so the check marks follow the current state.
         /// </summary>
-        private void ViewButton_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        private void ViewButton_ContextMenuOpening(object sender, RoutedEventArgs e)
         {
             UpdateViewModeMenuState();
             UpdateHeaderDisplayMenuState();

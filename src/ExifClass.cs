@@ -217,7 +217,7 @@ namespace MapPhotoExplorer
                                 // A string that does not match the exact "yyyy:MM:dd HH:mm:ss"
                                 // layout throws. It is logged and DateTaken keeps its previous
                                 // value.
-                                DateTaken = DateTime.ParseExact(dateTimeString, "yyyy:MM:dd HH:mm:ss", null);
+                                DateTaken = DateTime.ParseExact(dateTimeString, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
                             }
                             catch (Exception ex)
                             {
@@ -239,8 +239,8 @@ namespace MapPhotoExplorer
                                 // on purpose, so the original capture time wins when both are
                                 // present. Swapping the order of these two blocks would change
                                 // which date is shown.
-                                DateTaken = DateTime.ParseExact(dateTimeOriginalString, "yyyy:MM:dd HH:mm:ss", null);
-                                DateTimeOriginal = DateTime.ParseExact(dateTimeOriginalString, "yyyy:MM:dd HH:mm:ss", null);
+                                DateTaken = DateTime.ParseExact(dateTimeOriginalString, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                DateTimeOriginal = DateTime.ParseExact(dateTimeOriginalString, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
                             }
                             catch (Exception ex)
                             {
@@ -258,7 +258,7 @@ namespace MapPhotoExplorer
                         {
                             try
                             {
-                                DateTimeDigitized = DateTime.ParseExact(dateTimeDigitizedString, "yyyy:MM:dd HH:mm:ss", null);
+                                DateTimeDigitized = DateTime.ParseExact(dateTimeDigitizedString, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
                             }
                             catch (Exception ex)
                             {

@@ -33,11 +33,11 @@ public partial class MainWindow : Window
             {
                 if (exifData.ContainsKey("FileName"))
                 {
-                    // 複数選択時は選択順番号付きファイル名を表示
+                    // 複数選択時はマーカー番号付きファイル名を表示
                     var fileName = exifData["FileName"];
-                    // With several files selected the name gets a circled number for its position
-                    // in SelectedItems; if no item has a matching Name, or two items share a name,
-                    // the first match or the plain name is used.
+                    // With several files selected the name gets the circled marker number of its
+                    // row; if no item has a matching Name, or two items share a name, the first
+                    // match or the plain name is used.
                     if (FileListView.SelectedItems.Count > 1)
                     {
                         var selectedFilesList = FileListView.SelectedItems.Cast<FileItem>().ToList();
@@ -47,9 +47,9 @@ public partial class MainWindow : Window
                         var selectionIndex = selectedFilesList.FindIndex(item => item.Name == fileName);
                         if (selectionIndex >= 0)
                         {
-                            // selectionIndex is zero-based, so the first selected file gets
-                            // circled number 1.
-                            var circleNumber = GetCircledNumber(selectionIndex + 1);
+                            // The row's own marker number, as the list and the map show it
+                            // (only selected photos with a position are numbered).
+                            var circleNumber = selectedFilesList[selectionIndex].MarkerNumber;
                             DetailsPanelFileName.Text = circleNumber + fileName;
                         }
                         else
@@ -618,8 +618,8 @@ public partial class MainWindow : Window
             var fileInfo = new FileInfo(gpsData.FilePath);
             return new Dictionary<string, string>
             {
-                [LocalizationHelper.UI.CreationDate] = fileInfo.CreationTime.ToString("yyyy/MM/dd HH:mm:ss"),
-                [LocalizationHelper.UI.ModificationDate] = fileInfo.LastWriteTime.ToString("yyyy/MM/dd HH:mm:ss")
+                [LocalizationHelper.UI.CreationDate] = fileInfo.CreationTime.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
+                [LocalizationHelper.UI.ModificationDate] = fileInfo.LastWriteTime.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
             };
         }
         catch (Exception ex)

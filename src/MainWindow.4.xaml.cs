@@ -523,6 +523,9 @@ namespace MapPhotoExplorer
                     {
                         DetailsPanel.Visibility = Visibility.Visible;
                         DetailsPanelSplitter.Visibility = Visibility.Visible;
+                        // 隠したときに 0 にした列を、メニューの「表示」と同じ幅に戻す
+                        MapPanel.ColumnDefinitions[2].Width = new GridLength(350);
+                        MapPanel.ColumnDefinitions[2].MinWidth = 250;
                         if (DetailsMenuItem != null)
                         {
                             DetailsMenuItem.IsChecked = true;
@@ -629,6 +632,7 @@ namespace MapPhotoExplorer
 
                 if (settingsWindow.ApiKeyChanged)
                 {
+                    _settingsScheduler.Flush();
                     SaveSettings();
                 }
 

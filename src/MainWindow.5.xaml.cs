@@ -337,7 +337,7 @@ namespace MapPhotoExplorer
 								if (!string.IsNullOrEmpty(photoDateStr))
 								{
 									// ExifTool の出力形式: "2024:01:01 12:00:00"
-									if (DateTime.TryParse(Regex.Replace(photoDateStr, @"^(\d{4}):(\d{2}):(\d{2})", "$1/$2/$3"), out var parsedDate))
+									if (DateTime.TryParse(Regex.Replace(photoDateStr, @"^(\d{4}):(\d{2}):(\d{2})", "$1/$2/$3"), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsedDate))
 									{
 										photoDate = parsedDate;
 									}
@@ -366,7 +366,7 @@ namespace MapPhotoExplorer
 								HasGpsInfo = metadata.HasGpsInfo,
 								Latitude = metadata.Latitude,
 								Longitude = metadata.Longitude,
-								PhotoTakenDate = metadata.RecordingDateTime?.ToString("yyyy:MM:dd HH:mm:ss") ?? "",
+								PhotoTakenDate = metadata.RecordingDateTime?.ToString("yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) ?? "",
 								Address = metadata.Address,
 								Title = metadata.Title,
 								Direction = metadata.Direction
@@ -475,6 +475,8 @@ namespace MapPhotoExplorer
 		private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			// ウィンドウクローズ時にビュー設定を保存（リサイズ終了時に保存していない場合）
+			// 予約済みの保存が同じファイルへ同時に書かないよう、先に済ませる
+			_settingsScheduler.Flush();
 			SaveSettings();
 		}
 
@@ -546,10 +548,6 @@ namespace MapPhotoExplorer
 				AppLogger.Warn($"CheckAndRemoveMovedCutFiles: エラー - {ex.Message}", ex);
 			}
 		}
-
-		#endregion
-
-		#region ウィンドウイベント処理
 
 		#endregion
 	}

@@ -94,6 +94,9 @@ namespace MapPhotoExplorer
             {
                 DetailsPanel.Visibility = Visibility.Collapsed;
                 DetailsPanelSplitter.Visibility = Visibility.Collapsed;
+                // メニューで隠したときと同じく、列の幅も 0 にする
+                MapPanel.ColumnDefinitions[2].Width = new GridLength(0);
+                MapPanel.ColumnDefinitions[2].MinWidth = 0;
                 if (DetailsMenuItem != null)
                 {
                     DetailsMenuItem.IsChecked = false;
@@ -217,7 +220,7 @@ namespace MapPhotoExplorer
                         // "-".
                         if (exifClass.DateTaken != DateTime.MinValue)
                         {
-                            dateTime = exifClass.DateTaken.ToString("yyyy/MM/dd HH:mm:ss");
+                            dateTime = exifClass.DateTaken.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                         }
 
                         var altitude = "-";

@@ -34,40 +34,49 @@ namespace MapPhotoExplorer.Services
             }
         }
 
-        /// <summary>未実行の保存をすべて今すぐ実行する（ウィンドウを閉じるとき）</summary>
+        /// <summary>
+        /// 未実行の保存をすべて今すぐ実行する（ウィンドウを閉じるとき、設定ファイル全体を書く前）。
+        /// A save already running is finished first, so none writes after Flush returns.
+        /// </summary>
         public void Flush()
         {
-            List<Action> saves = new();
-            lock (_lock)
+            lock (_runLock)
             {
-                foreach (var entry in _pending.Values)
+                List<Action> saves = new();
+                lock (_lock)
                 {
-                    entry.Timer.Dispose();
-                    saves.Add(entry.Save);
+                    foreach (var entry in _pending.Values)
+                    {
+                        entry.Timer.Dispose();
+                        saves.Add(entry.Save);
+                    }
+                    _pending.Clear();
                 }
-                _pending.Clear();
-            }
 
-            foreach (Action save in saves)
-            {
-                Run(save);
+                foreach (Action save in saves)
+                {
+                    Run(save);
+                }
             }
         }
 
         private void RunPending(string key, Action save)
         {
-            lock (_lock)
+            lock (_runLock)
             {
-                // Replaced or flushed in the meantime: the newer entry runs instead.
-                if (!_pending.TryGetValue(key, out var entry) || entry.Save != save)
+                lock (_lock)
                 {
-                    return;
+                    // Replaced or flushed in the meantime: the newer entry runs instead.
+                    if (!_pending.TryGetValue(key, out var entry) || entry.Save != save)
+                    {
+                        return;
+                    }
+                    entry.Timer.Dispose();
+                    _pending.Remove(key);
                 }
-                entry.Timer.Dispose();
-                _pending.Remove(key);
-            }
 
-            Run(save);
+                Run(save);
+            }
         }
 
         private void Run(Action save)

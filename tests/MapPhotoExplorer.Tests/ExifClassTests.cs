@@ -55,6 +55,18 @@ public class ExifClassTests
             Assert.Equal(-70.6483, double.Parse(exif.Longitude, CultureInfo.InvariantCulture), 4);
             Assert.Equal(-12.5, double.Parse(exif.Altitude, CultureInfo.InvariantCulture), 6);
             Assert.Equal(new DateTime(2019, 12, 31, 23, 59, 58), exif.DateTaken);
+
+            // The date reads the same under a regional format with another calendar (Thai: Buddhist era).
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(new DateTime(2019, 12, 31, 23, 59, 58), new ExifClass(path).DateTaken);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
         finally
         {

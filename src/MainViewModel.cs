@@ -895,6 +895,9 @@ namespace MapPhotoExplorer
             
             // 新しいキャンセレーショントークンを作成
             _gpsLoadingCancellation = new CancellationTokenSource();
+            // This run keeps its own token: the field already holds the next load's source, or
+            // null after Dispose, by the time the background work below reads it.
+            var cancellationToken = _gpsLoadingCancellation.Token;
             
             // 進捗状態をリセット
             lock (_progressLock)
@@ -999,7 +1002,7 @@ namespace MapPhotoExplorer
                         AppLogger.Warn($"Error loading files for {path}: {ex.Message}", ex);
                         return null;
                     }
-                }, _gpsLoadingCancellation.Token); // キャンセレーショントークンを渡す
+                }, cancellationToken); // キャンセレーショントークンを渡す
                 
                 // With no listing there is nothing to load, but listeners still get the completion
                 // event so they can stop waiting.
@@ -1076,7 +1079,7 @@ namespace MapPhotoExplorer
                     
                     // 現在のソート設定でソート
                     return SortItemsCore(items, CurrentSortColumn, SortAscending);
-                }, _gpsLoadingCancellation.Token);
+                }, cancellationToken);
                 
                 // 進捗報告: ファイル一覧準備完了（15%）
                 ReportProgress(ProgressStage.FileListPreparing, 1, 1, "ファイル一覧の準備が完了しました");
@@ -1095,13 +1098,14 @@ namespace MapPhotoExplorer
                 // バッチ処理でUI投入（50件ごと）
                 int batchCount = 0;
                 // Items are added 50 at a time at Background priority, so input and rendering can
-                // run between batches.
-                for (int i = 0; i < allItems.Count; i += 50)
+                // run between batches. Once another folder's load has begun, the rest are dropped.
+                for (int i = 0; i < allItems.Count && !cancellationToken.IsCancellationRequested; i += 50)
                 {
                     var batch = allItems.Skip(i).Take(50).ToList();
                     
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
+                        if (cancellationToken.IsCancellationRequested) return;
                         foreach (var item in batch)
                         {
                             FileItems.Add(item);
@@ -1123,6 +1127,7 @@ namespace MapPhotoExplorer
                         await Task.Delay(1);
                     }
                 }
+                if (cancellationToken.IsCancellationRequested) return;
                 
                 // 進捗報告: ファイル一覧表示完了（20%）
                 ReportProgress(ProgressStage.FileListDisplaying, allItems.Count, allItems.Count, "ファイル一覧の表示が完了しました");
@@ -1131,14 +1136,15 @@ namespace MapPhotoExplorer
                 {
                     // Not awaited, so GPS checking and icon loading run side by side. Overall
                     // progress follows whichever of the two is further along.
-                    LoadGpsInfoAsync(jpegFilesList, _gpsLoadingCancellation.Token);
+                    LoadGpsInfoAsync(jpegFilesList, cancellationToken);
                     
                     // アイコン読み込みはGPS情報取得とは独立して非同期実行
                     _ = Task.Run(async () => 
                     {
                         // The icon task and the GPS loader each raise GpsLoadingCompleted, so a
                         // listener can get it more than once for one folder.
-                        await LoadIconsAsync(allItems, _gpsLoadingCancellation.Token);
+                        await LoadIconsAsync(allItems, cancellationToken);
+                        if (cancellationToken.IsCancellationRequested) return;
                         
                         // 進捗報告: アイコン読み込み完了（40%）
                         ReportProgress(ProgressStage.IconLoading, allItems.Count, allItems.Count, "アイコン取得が完了しました");
@@ -1154,7 +1160,8 @@ namespace MapPhotoExplorer
                     // メディアファイルがない場合はアイコンのみ読み込む
                     _ = Task.Run(async () => 
                     {
-                        await LoadIconsAsync(allItems, _gpsLoadingCancellation.Token);
+                        await LoadIconsAsync(allItems, cancellationToken);
+                        if (cancellationToken.IsCancellationRequested) return;
                         
                         Application.Current.Dispatcher.InvokeAsync(() => 
                         {
@@ -1200,7 +1207,7 @@ namespace MapPhotoExplorer
             {
                 // 作業キャンセル時は即座に抜ける
                 if (cancellationToken.IsCancellationRequested)
-                    break;
+                    return;
                 
                 // Ten items per dispatcher call keep each UI-thread slice short.
                 var currentBatch = items.Skip(i).Take(batchSize).ToList();
@@ -1539,7 +1546,7 @@ namespace MapPhotoExplorer
                     }
                     catch { }
                 }
-            }, cancellationToken);
+            });
         }
 
         public async Task NavigateToPath(string path)

@@ -33,8 +33,8 @@ namespace MapPhotoExplorer
             if (string.IsNullOrEmpty(countryCode)) return null;
 
             // Lower-casing makes "JP" and "jp" share one cache entry and hit the same switch case.
-            // It uses the current culture.
-            var key = countryCode.ToLower();
+            // The invariant culture keeps "IT" as "it" under a Turkish culture too.
+            var key = countryCode.ToLowerInvariant();
             if (_cache.TryGetValue(key, out var cached)) return cached;
 
             var bmp = new System.Drawing.Bitmap(W, H);

@@ -620,7 +620,7 @@ public static class LocalizationHelper
         public static string ModelName => GetString("UIModelName");
         public static string LensMaker => GetString("UILensMaker");
         public static string LensModel => GetString("UILensModel");
-        public static string TotalFiles => GetString("UIExifInfo");
+        public static string TotalFiles => GetString("UITotalFiles");
         public static string ShootingDateTime => GetString("UIShootingDateTime");
         public static string OriginalDateTime => GetString("UIOriginalDateTime");
         public static string DigitalDateTime => GetString("UIDigitalDateTime");
@@ -654,6 +654,7 @@ public static class LocalizationHelper
         public static string Artist => GetString("UIArtist");
         public static string GPSSpeed => GetString("UIGPSSpeed");
         public static string GPSTrack => GetString("UIGPSTrack");
+        public static string GPSTrackRef => GetString("UIGPSTrackRef");
         public static string OsmStandard => GetString("UIOsmStandard");
         public static string OsmHumanitarian => GetString("UIOsmHumanitarian");
         public static string OsmTransport => GetString("UIOsmTransport");

@@ -248,9 +248,7 @@ public partial class MainWindow : Window
                             case "GPS進行方向":
                                 labelBorder.ToolTip = "ExifTag.GPSTrack";
                                 break;
-                            // Only the Japanese label has a tooltip here; BuildExifDataFromGpsData
-                            // writes GPSTrackRef under the DirectionRef label, so in practice this
-                            // row gets the GPSImgDirectionRef tooltip.
+                            // Only the Japanese label has a tooltip here.
                             case "GPS進行方向基準":
                                 labelBorder.ToolTip = "ExifTag.GPSTrackRef";
                                 break;
@@ -471,12 +469,10 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    // ShowLocationLoading runs before UpdateDetailsPanel, but UpdateDetailsPanel
-                    // always collapses DetailsPanelLocationLoading at its end, so whether the
-                    // indicator stays visible depends on what ShowLocationLoading does beyond that
-                    // element.
-                    ShowLocationLoading(locationHeader);
+                    // ShowLocationLoading runs after UpdateDetailsPanel, which always collapses
+                    // DetailsPanelLocationLoading and, with no location rows, the header too.
                     UpdateDetailsPanel(exifDataDict, fileInfoData, locationHeader);
+                    ShowLocationLoading(locationHeader);
                 }
             }
             else if (_currentMapType.StartsWith("Gsi"))
@@ -494,8 +490,8 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    ShowLocationLoading(locationHeader);
                     UpdateDetailsPanel(exifDataDict, fileInfoData, locationHeader);
+                    ShowLocationLoading(locationHeader);
                 }
             }
             else
@@ -513,8 +509,8 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    ShowLocationLoading(locationHeader);
                     UpdateDetailsPanel(exifDataDict, fileInfoData, locationHeader);
+                    ShowLocationLoading(locationHeader);
                 }
             }
         }
@@ -596,7 +592,7 @@ public partial class MainWindow : Window
             if (!string.IsNullOrEmpty(gpsData.GPSTrack))
             dict[LocalizationHelper.UI.GPSTrack] = gpsData.GPSTrack;
         if (!string.IsNullOrEmpty(gpsData.GPSTrackRef))
-            dict[LocalizationHelper.UI.DirectionRef] = gpsData.GPSTrackRef;
+            dict[LocalizationHelper.UI.GPSTrackRef] = gpsData.GPSTrackRef;
         if (!string.IsNullOrEmpty(gpsData.DateTime))
             dict[LocalizationHelper.UI.ShootingDateTime] = gpsData.DateTime;
         if (!string.IsNullOrEmpty(gpsData.OriginalDateTime))

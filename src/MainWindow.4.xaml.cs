@@ -490,12 +490,13 @@ namespace MapPhotoExplorer
                     Clipboard.SetText(sb.ToString());
 
                     // 一時的にボタン表示を変更
-                    object originalContent = CopyDetailsButton.Content;
                     CopyDetailsButton.Content = LocalizationHelper.JpEn("コピーしました！", "Copied!");
                     var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1500) };
                     timer.Tick += (s, ev) =>
                     {
-                        CopyDetailsButton.Content = originalContent;
+                        // The button's own text, not what it showed at the click, which may
+                        // already be "Copied!" after a second click.
+                        CopyDetailsButton.Content = LocalizationHelper.UI.CopyToClipboard;
                         timer.Stop();
                     };
                     timer.Start();

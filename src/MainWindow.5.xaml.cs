@@ -28,16 +28,12 @@ namespace MapPhotoExplorer
 			FileListView.View = ViewModel.DetailView;
 			
 			// 画像の横幅・縦幅・解像度 は MetadataExtractor ではなく Magick.NET から取得するため、
-			// ヘッダートグル変更時に明示的に読み込みを開始する
-			if (ViewModel.ShowImageWidth || ViewModel.ShowImageHeight || 
-			    ViewModel.ShowHorizontalResolution || ViewModel.ShowVerticalResolution)
-			{
-				// 非同期で読み込み開始（対象は画像・動画グループ）
-				_ = LoadImageMetadataForVisibleItems();
-			}
-			
-			// 撮影日時などのメタデータを取得するため、読み込みを開始
-			_ = LoadExifMetadataForVisibleItems();
+			// ヘッダートグル変更時に明示的に読み込みを開始する。撮影日時などのメタデータも同じ読み込みで取得する。
+			// The running column load is stopped and this one follows it, so two toggles never
+			// run Magick.NET side by side.
+			_photoColumnsCts.Cancel();
+			_photoColumnsCts = new System.Threading.CancellationTokenSource();
+			_photoColumnsLoad = LoadPhotoColumnsAsync(_photoColumnsLoad, _photoColumnsCts.Token);
 		}
 
 		// 撮影日時の表示切り替え

@@ -132,7 +132,7 @@ namespace MapPhotoExplorer
                     _nominatimSemaphore.Release();
                 }
 
-                JsonDocument doc = JsonDocument.Parse(responseString);
+                using JsonDocument doc = JsonDocument.Parse(responseString);
                 if (doc.RootElement.TryGetProperty("display_name", out JsonElement displayNameElement))
                 {
                     return displayNameElement.GetString() ?? "";
@@ -162,7 +162,8 @@ namespace MapPhotoExplorer
                 string url = $"https://maps.googleapis.com/maps/api/geocode/json?latlng={lat.ToString(System.Globalization.CultureInfo.InvariantCulture)},{lon.ToString(System.Globalization.CultureInfo.InvariantCulture)}&language={lang}&key={Uri.EscapeDataString(googleMapsApiKey)}";
 
                 string responseString = await HttpClientProvider.Shared.GetStringAsync(url);
-                JsonElement root = JsonDocument.Parse(responseString).RootElement;
+                using JsonDocument doc = JsonDocument.Parse(responseString);
+                JsonElement root = doc.RootElement;
 
                 // res.status を取得
                 JsonElement statusProp;

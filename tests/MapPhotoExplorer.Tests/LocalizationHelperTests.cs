@@ -11,6 +11,7 @@ public class LocalizationHelperTests
 
         LocalizationHelper.SetLanguage("en");
         Assert.Equal("Paste", LocalizationHelper.UI.Paste);
+        Assert.Equal("Total files", LocalizationHelper.UI.TotalFiles);
         Assert.Equal("Total 12 files (3 with GPS)", LocalizationHelper.FormatFileCount(12, 3));
         Assert.Equal("Path not found: C:\\x", LocalizationHelper.ErrorMessages.PathNotFound("C:\\x"));
 

@@ -29,14 +29,6 @@ public class ClipboardData
         _isCut = isCut;
         _lastSetTime = DateTime.Now;
 
-        if (_items != null)
-        {
-            foreach (var item in _items)
-            {
-                    _ = item.IsDirectory;
-            }
-        }
-
         // Windowsシステムクリップボードにも設定（Explorer連携）
         SetSystemClipboard(items, isCut);
     }
@@ -83,10 +75,6 @@ public class ClipboardData
                     if (exists)
                     {
                         validItems.Add(item);
-                    }
-                    else
-                    {
-                            _ = item.IsDirectory;
                     }
                 }
             }

@@ -117,7 +117,7 @@ namespace MapPhotoExplorer
                     // Keeps at least 1.1 s between requests. For example, if the last one finished
                     // 400 ms ago, this waits 700 ms.
                     TimeSpan elapsed = DateTime.UtcNow - _nominatimLastRequest;
-                    TimeSpan minInterval = TimeSpan.FromMilliseconds(1100);
+                    TimeSpan minInterval = TimeSpan.FromMilliseconds(NominatimMinIntervalMs);
                     if (elapsed < minInterval)
                         await Task.Delay(minInterval - elapsed);
 

@@ -24,7 +24,7 @@ namespace MapPhotoExplorer
                 using var image = new MagickImage(filePath);
                 image.AutoOrient();
 
-                if ((uint)image.Width > maxWidth)
+                if (image.Width > maxWidth)
                 {
                     // Keeps the aspect ratio, e.g. 4000x3000 with maxWidth 300 becomes 300x225.
                     // Images already narrower are not enlarged.

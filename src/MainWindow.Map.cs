@@ -114,7 +114,7 @@ namespace MapPhotoExplorer
         }
 
         /// <summary>
-        /// Waits until the loading page has rendered, or TypeAheadTimeoutMs has passed, whichever
+        /// Waits until the loading page has rendered, or one second has passed, whichever
         /// comes first, so the caller is never held up by a navigation that does not complete.
         /// </summary>
         private async Task ShowLoadingMessageAsync()
@@ -142,7 +142,7 @@ namespace MapPhotoExplorer
                 _mapWebView.CoreWebView2.NavigationCompleted += handler;
                 _mapWebView.CoreWebView2.NavigateToString(html);
 
-                await Task.WhenAny(tcs.Task, Task.Delay(TypeAheadTimeoutMs));
+                await Task.WhenAny(tcs.Task, Task.Delay(1000));
             }
         }
 
